@@ -103,8 +103,8 @@ namespace EllaVan.ItemFinder
             // The ranges are contiguous and do not overlap, so their order does not matter. There
             // are no ranges for i, u or v because no pinyin syllable starts with those letters.
             // Codes above 0xD7F9 return '\0'.
-            if (gb >= 0xB0A1 && gb <= 0xB0E4) return 'a';
-            if (gb >= 0xB0E5 && gb <= 0xB2C0) return 'b';
+            if (gb >= 0xB0A1 && gb <= 0xB0C4) return 'a';
+            if (gb >= 0xB0C5 && gb <= 0xB2C0) return 'b';
             if (gb >= 0xB2C1 && gb <= 0xB4ED) return 'c';
             if (gb >= 0xB4EE && gb <= 0xB6E9) return 'd';
             if (gb >= 0xB6EA && gb <= 0xB7A1) return 'e';
