@@ -28,6 +28,9 @@ chest 6 0 8 Iron:$item_iron:5
 chest -20 0 10 ship Iron:$item_iron:3
 ";
 
+        /// <summary>Loads the plugin in Chinese and opens the search window from the inventory.</summary>
+        public const string Open = "language Chinese\nload\ninventory\nclick 查找\n";
+
         private readonly StringWriter _output = new StringWriter();
         private readonly World _world;
 
