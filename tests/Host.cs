@@ -43,7 +43,9 @@ chest -20 0 10 ship Iron:$item_iron:3
                 if (field.GetValue(null) is IDictionary map) map.Clear();
                 else if (!field.IsInitOnly) field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
             }
-            Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory("itemfinder").FullName);
+            var folder = Path.Combine(Path.GetTempPath(), "itemfinder-tests");
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            Directory.SetCurrentDirectory(Directory.CreateDirectory(folder).FullName);
             _world = new World(_output);
         }
 
