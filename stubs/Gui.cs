@@ -21,7 +21,7 @@ namespace UnityEngine
         public void Use() => type = EventType.Used;
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter }
+    public enum TextAnchor { UpperCenter = 1, MiddleCenter = 4 }
     public enum FontStyle { Normal, Bold }
     public enum TextClipping { Overflow, Clip }
 

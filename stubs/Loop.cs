@@ -66,7 +66,6 @@ namespace StandIn
 
         public static void Frame(float seconds)
         {
-            Time.frameCount++;
             Time.deltaTime = Time.unscaledDeltaTime = seconds;
             Time.time += seconds;
             Time.unscaledTime += seconds;
@@ -107,7 +106,6 @@ namespace StandIn
         public static void Reset()
         {
             foreach (var go in GameObject.Scene.ToList()) Object.Destroy(go);
-            Time.frameCount = 0;
             Time.time = Time.unscaledTime = Time.deltaTime = Time.unscaledDeltaTime = 0f;
             Input.Down.Clear();
             PlayerPrefs.Values.Clear();
