@@ -142,7 +142,7 @@ namespace ItemFinder.Example
             int slash = text.IndexOf('/'), equals = text.IndexOf('=');
             string section = text.Substring(0, slash).Trim(), key = text.Substring(slash + 1, equals - slash - 1).Trim();
             var config = _plugin != null ? _plugin.Config
-                : new ConfigFile(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config", PluginType().GetCustomAttribute<BepInPlugin>().GUID + ".cfg"), false);
+                : new ConfigFile(Path.Combine(Paths.ConfigPath, PluginType().GetCustomAttribute<BepInPlugin>().GUID + ".cfg"), false);
             config.Set(section, key, text.Substring(equals + 1).Trim());
         }
 
@@ -209,9 +209,10 @@ namespace ItemFinder.Example
             if (InventoryGui.instance == null)
             {
                 var gui = new GameObject("InventoryGui", typeof(RectTransform));
-                ((RectTransform)gui.transform).anchorMax = new Vector2(1f, 1f);
-                ((RectTransform)gui.transform).anchorMin = Vector2.zero;
-                ((RectTransform)gui.transform).sizeDelta = Vector2.zero;
+                var rect = (RectTransform)gui.transform;
+                rect.anchorMin = Vector2.zero;
+                rect.anchorMax = new Vector2(1f, 1f);
+                rect.sizeDelta = Vector2.zero;
                 gui.AddComponent<InventoryGui>();
             }
             InventoryGui.instance.Show();

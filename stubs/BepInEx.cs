@@ -26,6 +26,12 @@ namespace BepInEx
         public string Name { get; }
     }
 
+    public static class Paths
+    {
+        /// <summary>BepInEx/config under the working folder.</summary>
+        public static string ConfigPath => Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
+    }
+
     public sealed class PluginInfo
     {
         /// <summary>The plugin's dll.</summary>
@@ -39,7 +45,7 @@ namespace BepInEx
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             Info = new PluginInfo { Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(meta.Name);
-            Config = new ConfigFile(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config", meta.GUID + ".cfg"), true);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true);
         }
 
         public PluginInfo Info { get; }
@@ -144,8 +150,8 @@ namespace BepInEx.Configuration
     {
         private readonly string _path;
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
-        // Values from the file, or set before their entry is bound, by "Section\nKey".
-        private readonly Dictionary<string, string> _stored = new Dictionary<string, string>();
+        // Values from the file, or set before their entry is bound.
+        private readonly Dictionary<(string Section, string Key), string> _stored = new Dictionary<(string Section, string Key), string>();
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
@@ -159,7 +165,7 @@ namespace BepInEx.Configuration
                     if (line.Length == 0 || line.StartsWith("#")) continue;
                     if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
                     else if (line.IndexOf('=') > 0)
-                        _stored[section + "\n" + line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+                        _stored[(section, line.Substring(0, line.IndexOf('=')).Trim())] = line.Substring(line.IndexOf('=') + 1).Trim();
                 }
             }
             if (saveOnInit) Save();
@@ -175,7 +181,7 @@ namespace BepInEx.Configuration
             entry.Value = defaultValue;
             try
             {
-                if (_stored.TryGetValue(section + "\n" + key, out var raw)) entry.SetSerializedValue(raw);
+                if (_stored.TryGetValue((section, key), out var raw)) entry.SetSerializedValue(raw);
             }
             catch (Exception) { entry.Value = defaultValue; }
             return entry;
@@ -188,7 +194,7 @@ namespace BepInEx.Configuration
             if (entry != null) entry.SetSerializedValue(value);
             else
             {
-                _stored[section + "\n" + key] = value;
+                _stored[(section, key)] = value;
                 Save();
             }
         }
@@ -202,8 +208,8 @@ namespace BepInEx.Configuration
                     "## " + e.Description?.Description + "\n# Setting type: " + e.SettingType.Name
                     + "\n# Default value: " + Serialize(e.DefaultValue) + "\n" + e.Description?.AcceptableValues?.Describe()
                     + e.Key + " = " + e.GetSerializedValue() + "\n"))
-                .Concat(_stored.Where(kv => Find(kv.Key.Split('\n')[0], kv.Key.Split('\n')[1]) == null)
-                    .Select(kv => new KeyValuePair<string, string>(kv.Key.Split('\n')[0], kv.Key.Split('\n')[1] + " = " + kv.Value + "\n")));
+                .Concat(_stored.Where(kv => Find(kv.Key.Section, kv.Key.Key) == null)
+                    .Select(kv => new KeyValuePair<string, string>(kv.Key.Section, kv.Key.Key + " = " + kv.Value + "\n")));
             var sb = new StringBuilder();
             foreach (var section in blocks.GroupBy(b => b.Key))
             {
