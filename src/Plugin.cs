@@ -846,6 +846,7 @@ namespace EllaVan.ItemFinder
                         item.Display, item.English, item.Distance, item.Count), _listStyle, GUILayout.Height(27f)))
                 {
                     SelectResult(i);
+                    GUILayout.EndScrollView();
                     return;
                 }
             }
@@ -960,6 +961,11 @@ namespace EllaVan.ItemFinder
             if (cam == null) return;
 
             Vector3 p = cam.WorldToScreenPoint(world);
+            if (p.z < 0f)           // point is behind the camera - mirror it through the centre
+            {
+                p.x = Screen.width - p.x;
+                p.y = Screen.height - p.y;
+            }
             Vector2 target = new Vector2(p.x, Screen.height - p.y);
             Vector2 center = new Vector2(Screen.width / 2f, Screen.height / 2f);
             Vector2 dir = target - center;

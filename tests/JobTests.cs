@@ -94,6 +94,10 @@ namespace ItemFinder.Tests
             Assert.Contains("texture 48x48 at (929, 389, 61x61) colour (0.55, 1.00, 0.60, 0.85) rotation 91.9", output);
             Assert.Contains("label \"50.0 米\"", output);
 
+            // Behind the camera the projection is mirrored, so the arrow must still point right, at the chest.
+            output = host.Run("look -40 2 -20\nframes 1\nshow");
+            Assert.Contains("rotation 91.5", output);
+
             output = host.Run("player 24 0 32\nframes 156 2.6");
             Assert.Equal(3, Host.Count(output, "[Effect] ping near"));
 
