@@ -232,9 +232,9 @@ namespace EllaVan.ItemFinder
         {
             try
             {
-                var getButton = HarmonyLib.AccessTools.Method(typeof(ZInput), "GetButtonDown",
+                var getButton = AccessTools.Method(typeof(ZInput), "GetButtonDown",
                     new[] { typeof(string) });
-                var invHide = HarmonyLib.AccessTools.Method(typeof(InventoryGui), "Hide");
+                var invHide = AccessTools.Method(typeof(InventoryGui), "Hide");
                 Logger.LogInfo("Patch state: ZInput.GetButtonDown = " + DescribePatches(getButton)
                     + " | InventoryGui.Hide = " + DescribePatches(invHide));
             }
@@ -244,7 +244,7 @@ namespace EllaVan.ItemFinder
         private static string DescribePatches(MethodBase method)
         {
             if (method == null) return "missing method";
-            var info = HarmonyLib.Harmony.GetPatchInfo(method);
+            var info = Harmony.GetPatchInfo(method);
             if (info == null || info.Prefixes == null || info.Prefixes.Count == 0)
                 return "no prefixes";
 
@@ -1199,7 +1199,7 @@ namespace EllaVan.ItemFinder
             {
                 // This reads the game's own language setting. An empty value also falls back to
                 // English.
-                string lang = UnityEngine.PlayerPrefs.GetString("language", "English");
+                string lang = PlayerPrefs.GetString("language", "English");
                 if (string.IsNullOrEmpty(lang)) lang = "English";
 
                 string modDir = System.IO.Path.GetDirectoryName(Info.Location);
@@ -1210,7 +1210,7 @@ namespace EllaVan.ItemFinder
                     path = System.IO.Path.Combine(modDir, "ItemFinder.English.yml");
                 if (!System.IO.File.Exists(path)) return;
 
-                foreach (string raw in System.IO.File.ReadAllLines(path, System.Text.Encoding.UTF8))
+                foreach (string raw in System.IO.File.ReadAllLines(path, Encoding.UTF8))
                 {
                     string line = raw.Trim();
                     if (line.Length == 0 || line.StartsWith("#")) continue;
