@@ -28,13 +28,12 @@ namespace EllaVan.ItemFinder
     {
         public const string Guid = "EllaVan.ItemFinder";
 
-        // Read by the Harmony patches.
-        internal static bool WindowOpen = false;
-
         /// <summary>
         /// The Harmony patches read WindowOpen. OpenSearch, CloseSearch and SelectResult keep it in
         /// step with _searchOpen.
         /// </summary>
+        internal static bool WindowOpen = false;
+
         private Harmony _harmony;
 
         // ---- Config -------------------------------------------------------------------
@@ -283,8 +282,6 @@ namespace EllaVan.ItemFinder
                 // e.g. typing in the search, the console or chat, or while a menu is open.
                 bool busy = _searchOpen || InventoryGui.IsVisible() || Console.IsVisible()
                     || (Chat.instance != null && Chat.instance.HasFocus()) || Menu.IsVisible();
-                // The measure hotkey only fires when the search, inventory, console, chat and menu
-                // are all closed.
                 if (!busy && _measureKey.Value.IsDown()) PlaceMeasurePoint();
 
                 if (_target != null && _sound.Value)
@@ -512,8 +509,6 @@ namespace EllaVan.ItemFinder
 
                 // Replace the inherited TakeAll listener so the clone only opens the search.
                 _inventoryButton.onClick.RemoveAllListeners();
-                // The listener is added after all inherited ones are removed, so a click only
-                // opens the search.
                 _inventoryButton.onClick.AddListener(OpenSearch);
                 SetButtonLabel(_inventoryButton, T("Button", "查找"));
 
@@ -970,7 +965,7 @@ namespace EllaVan.ItemFinder
             Vector2 center = new Vector2(Screen.width / 2f, Screen.height / 2f);
             Vector2 dir = target - center;
             // The target is within 2 px of the centre, where the direction would be meaningless.
-            if (dir.sqrMagnitude < 4f) return; // target is on the crosshair, nothing to draw
+            if (dir.sqrMagnitude < 4f) return;
 
             // Arrow scale example: 90 m gives 1.0, 30 m gives 3 capped to 2.2, and 180 m or more
             // gives the 0.5 floor.
@@ -982,8 +977,6 @@ namespace EllaVan.ItemFinder
             // hence the +90° offset.
             float ang = Mathf.Atan2(dir.y, dir.x) * Mathf.Rad2Deg + 90f;
 
-            // The angle comes from Atan2 in the y-down frame. +90° turns the upward-pointing
-            // texture toward the target.
             const float gap = 90f; // keep the arrow clear of the crosshair
             float ah = 34f * scale;
 
